@@ -59,7 +59,7 @@ public class SubscriptionTests
     public void StartWaitsUntilTheReminderOrTheEnd(int reminderDays, int wakeUpDays)
     {
         Set("RemindUserDaysBeforeSubscriptionEnd", reminderDays);
-        Sql("UPDATE ServiceInstance SET Status = @p0; UPDATE RequestActivity SET Status = @p1", Canceled, Blocked);
+        Sql("UPDATE ServiceInstance SET Status = @p0; UPDATE RequestActivity SET Status = @p1; UPDATE ServiceInstance_Request SET Status = @p1", Canceled, Blocked);
         Run("1");
         Assert.Equal(Wait, Status("RequestActivity", 1));
         Assert.Equal(Wait, Status("ServiceInstance_Request", 1));
@@ -136,5 +136,76 @@ public class SubscriptionTests
         Assert.Null(Get("State"));
         Assert.Equal(Wait, Status("RequestActivity", 1));
         Assert.Null(Sql("SELECT WaitUntil FROM RequestActivity WHERE Id = 1") as DateTime?);
+    }
+
+    [Fact]
+    public void TheReminderIsMailedToTheOwnerBeforeTheEnd()
+    {
+        string subject = "Reminder " + Guid.NewGuid();
+        DateTime end = DateTime.Now.AddDays(3).Date;
+        Set("State", 1);
+        Set("SubscriptionEndDate", end);
+        Set("ReminderMailSubject", subject);
+        Set("ReminderMailBody", "<p>Extend it.</p>");
+        Run("1");
+        string mail = Directory.GetFiles(Path.Combine(Root, ".run/mail/new")).Select(File.ReadAllText).Single(m => m.Contains("Subject: " + subject));
+        Assert.Contains("To: jdoe@orbitra.test", mail);
+        Assert.Contains("Content-Type: text/html", mail);
+        Assert.Contains("<p>Extend it.</p>", mail);
+        Assert.Equal("2", Get("State"));
+        Assert.Equal(Wait, Status("RequestActivity", 1));
+        Assert.Equal(end, WaitUntil());
+    }
+
+    [Theory]
+    [InlineData("1", "jdoe")]
+    [InlineData("10025", "nobody")]
+    public void WithoutARelayOrAnOwnerInTheDirectoryTheReminderWaits(string relayPort, string owner)
+    {
+        Set("State", 1);
+        Set("SubscriptionEndDate", DateTime.Now.AddDays(3));
+        Sql("UPDATE Setting SET Value = @p0 WHERE Name = @p1; UPDATE \"User\" SET UserID = @p2", relayPort, "MailRelayPort", owner);
+        Run("1");
+        Assert.Equal("1", Get("State"));
+        Assert.Equal(Wait, Status("RequestActivity", 1));
+    }
+
+    [Theory]
+    [InlineData(200, Finished, "3")]
+    [InlineData(500, Error, "1")]
+    public void TheEndChecksOutTheCancelWorkflow(int answer, int result, string state)
+    {
+        using var api = new HttpListener();
+        api.Prefixes.Add("http://127.0.0.1:10081/");
+        api.Start();
+        var request = Task.Run(() =>
+        {
+            HttpListenerContext context = api.GetContext();
+            string call = context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath + " " + new StreamReader(context.Request.InputStream).ReadToEnd();
+            context.Response.StatusCode = answer;
+            context.Response.Close();
+            return call;
+        });
+        Set("State", 1);
+        Set("SubscriptionEndDate", DateTime.Now.AddDays(-1));
+        Set("AlvotoRequestAPIUrl", "http://127.0.0.1:10081/");
+        Run("1");
+        Assert.True(request.Wait(5000));
+        Assert.Equal("POST /Subscription/User/1/ServiceInstance/1/Workflow/1/Checkout []", request.Result);
+        Assert.Equal(result, Status("RequestActivity", 1));
+        Assert.Equal(state, Get("State"));
+        Assert.Equal(Active, Status("ServiceInstance", 1));
+    }
+
+    [Fact]
+    public void TheEndCancelsTheInstanceOfAServiceWithoutCancelWorkflow()
+    {
+        Sql("DELETE FROM Service_Workflow");
+        Set("State", 2);
+        Set("SubscriptionEndDate", DateTime.Now.AddDays(-1));
+        Run("1");
+        Assert.Equal(Canceled, Status("ServiceInstance", 1));
+        Assert.Equal(Finished, Status("RequestActivity", 1));
+        Assert.Equal("3", Get("State"));
     }
 }
