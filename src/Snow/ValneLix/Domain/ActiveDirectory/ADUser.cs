@@ -1,7 +1,6 @@
 using System;
 using System.Configuration;
 using System.DirectoryServices.Protocols;
-using System.Net;
 
 namespace Snow.ValneLix.Domain.ActiveDirectory
 {
